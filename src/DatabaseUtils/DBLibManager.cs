@@ -662,11 +662,13 @@ namespace Vector.CANalyzer.DatabaseUtils
                     foreach (Vector.COMdbLib.IDatabase tmp in dbLibs)
                     {
                         // Rollback closes only the databases opened by this call and keeps
-                        // databasesOpen in step with them, then reports the failure as a
-                        // DatabaseException.
+                        // databasesOpen in step with them, drops the names and mappings this call
+                        // cached, then reports the failure as a DatabaseException.
                         mDBManager.CloseDatabase(tmp);
                         databasesOpen--;
                     }
+                    mNetworkNames.Clear();
+                    mAppChannelMappings.Clear();
                     throw new DatabaseException(msg);
                 }
                 
