@@ -1,6 +1,5 @@
 using System.Collections;
 using System.Collections.Generic;
-using Vector.CANalyzer.BasicTypes;
 
 namespace Vector.CANalyzer.Database
 {

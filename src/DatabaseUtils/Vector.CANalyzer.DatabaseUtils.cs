@@ -3,8 +3,6 @@ using System;
 namespace Vector.CANalyzer.DatabaseUtils
 {
     using Vector.COMdbLib;
-    using Vector.CANalyzer.BasicTypes;
-    using Vector.CANalyzer.Miscellaneous;
 
     /// <summary>
     /// Lookups search the loaded networks in order and return the first match, so a name or ID
