@@ -61,5 +61,133 @@ namespace Vector.CANalyzer.DatabaseUtils.Tests
         Assert.Throws<DatabaseException>(() => access.ReopenAllDatabases());
       }
     }
+    //=========================================================================
+    // Job 3: close one database
+    //=========================================================================
+    [Fact]
+    public void CloseDatabaseAnnouncesTheNameWhileTheFileIsStillListed()
+    {
+      using (DBLibAccess access = new DBLibAccess(1))
+      {
+        Files.Open(access, "powertrain", Files.CAN(1));
+        Files.Open(access, "gateway", Files.CAN(2));
+        List<string> closing = new List<string>();
+        access.DatabaseClosing += name => closing.Add(name + " of " + access.GetDatabaseFiles().Count);
+
+        IDBNetwork network = access.DBLibManager.GetNetwork("powertrain");
+        access.CloseDatabase(network);
+        Assert.Equal(new[] { "powertrain of 2" }, closing);
+        Assert.Equal("gateway", Assert.Single(access.GetDatabaseFiles()).Name);
+        Assert.Equal("Gateway", Assert.Single(access.DBLibManager.Networks).Name);
+
+        // The network is no longer known, so closing it again does nothing.
+        access.CloseDatabase(network);
+        Assert.Single(closing);
+        Assert.Single(access.GetDatabaseFiles());
+      }
+    }
+
+    //=========================================================================
+    // Job 4: close all databases
+    //=========================================================================
+    [Fact]
+    public void CloseAllDatabasesAnnouncesNullAndEveryManagerDropsItsNetworks()
+    {
+      using (DBLibAccess access = new DBLibAccess(1))
+      {
+        Files.Open(access, "powertrain", Files.CAN(1));
+        Files.Open(access, "gateway", Files.CAN(2));
+        DBLibManager own = new DBLibManager(access);
+        string closing = "none";
+        access.DatabaseClosing += name => closing = name;
+
+        access.CloseAllDatabases();
+        Assert.Null(closing);
+        Assert.Empty(access.GetDatabaseFiles());
+        Assert.Empty(access.DBLibManager.Networks);
+        Assert.Null(access.DBLibManager.GetNetwork("powertrain"));
+        Assert.Empty(own.Networks);
+        own.Dispose();
+      }
+    }
+
+    //=========================================================================
+    // Job 5: reopen and announce a change
+    //=========================================================================
+    [Fact]
+    public void ReopenBuildsTheNetworksAnewAndPriorRunsBeforeChanged()
+    {
+      using (DBLibAccess access = new DBLibAccess(1))
+      {
+        Files.Open(access, "powertrain", Files.CAN(1));
+        IDBNetwork before = access.DBLibManager.GetNetwork("powertrain");
+        List<string> events = new List<string>();
+        access.DatabaseChanged += () => events.Add("Changed");
+        access.DatabaseChangedPrior += () => events.Add("Prior");
+
+        access.ReopenAllDatabases();
+        IDBNetwork after = access.DBLibManager.GetNetwork("powertrain");
+        Assert.NotSame(before, after);
+        Assert.Equal("PT", after.Name);
+
+        access.FireDatabaseChanged();
+        Assert.Equal(new[] { "Prior", "Changed" }, events);
+      }
+    }
+
+    //=========================================================================
+    // Job 6: another component's own manager
+    //=========================================================================
+    [Fact]
+    public void OwnManagerOpensEveryFileItselfAndFollowsUntilRemoved()
+    {
+      using (DBLibAccess access = new DBLibAccess(1))
+      {
+        Files.Open(access, "powertrain", Files.CAN(1));
+        DBLibManager own = new DBLibManager(access);
+        IDBNetwork mine = own.GetNetwork("powertrain");
+        Assert.Equal("PT", mine.Name);
+        Assert.NotSame(access.DBLibManager.GetNetwork("powertrain"), mine);
+
+        Files.Open(access, "gateway", Files.CAN(2));
+        Assert.Equal("Gateway", own.GetNetwork("gateway").Name);
+        access.CloseDatabase(access.DBLibManager.GetNetwork("gateway"));
+        Assert.Null(own.GetNetwork("gateway"));
+
+        access.RemoveDBLibManager(own);
+        Files.Open(access, "body");
+        Assert.Null(own.GetNetwork("body"));
+        Assert.NotNull(access.DBLibManager.GetNetwork("body"));
+
+        own.Dispose();
+        Assert.Throws<ObjectDisposedException>(() => own.GetNetwork("powertrain"));
+      }
+    }
+
+    //=========================================================================
+    // Job 7: read the loaded model
+    //=========================================================================
+    [Fact]
+    public void ModelListsWhatTheFilesHoldAndLazyListsThrowAfterDispose()
+    {
+      DBLibAccess access = new DBLibAccess(1);
+      Files.Open(access, "powertrain");
+      Files.Open(access, "v2x");
+      DBLibManager manager = access.DBLibManager;
+
+      Assert.Equal(new[] { "PT", "V2X" }, manager.Networks.Select(network => network.Name));
+      Assert.Equal(2, manager.Databases.Count());
+      Assert.Equal(new[] { "Engine", "Roadside", "Car" }, manager.Nodes.Select(node => node.Name));
+      Assert.Equal(new[] { "EEC1", "FdStatus", "FdLog", "TP", "CAM" }, manager.FrameOrPDUs.Select(frame => frame.Name));
+      Assert.Equal("EngineRunning", Assert.Single(manager.EnvVars).Name);
+      Assert.Equal("ProtocolType", Assert.Single(manager.AttributeDefinitions).Name);
+
+      access.Dispose();
+      IEnumerable<INode> nodes = manager.Nodes;
+      Assert.Throws<ObjectDisposedException>(() => nodes.ToList());
+      Assert.Throws<ObjectDisposedException>(() => manager.FrameOrPDUs.ToList());
+      Assert.Throws<ObjectDisposedException>(() => manager.AttributeDefinitions.ToList());
+      Assert.Throws<ObjectDisposedException>(() => manager.Networks);
+    }
   }
 }

@@ -25,9 +25,8 @@ namespace Vector.CANalyzer.DatabaseUtils
 
     public bool MatchesChannelNumber(ushort channelNumber)
     {
-      // Numbers above the maximum throw. The wildcard passes only when MaxChannelNo is at least
-      // 0xFFFF; otherwise it throws too.
-      if (channelNumber > BusChannelsMax.MaxChannelNo)
+      // Numbers above the maximum throw, except the wildcard, which matches every channel.
+      if (channelNumber > BusChannelsMax.MaxChannelNo && channelNumber != kChannelWildcard)
         throw new System.ArgumentException("Invalid channel number given");
 
       // Channel n is stored at bit n-1. Zero is rejected before it can index bit -1.
