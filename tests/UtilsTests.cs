@@ -201,25 +201,23 @@ namespace Vector.CANalyzer.DatabaseUtils.Tests
     //=========================================================================
     // Job 18: setup network names
     //=========================================================================
-    private static readonly ApplicationChannel CAN1 = new ApplicationChannel(1, BusType.BUS_TYPE_CAN);
-    private static readonly ApplicationChannel CAN2 = new ApplicationChannel(2, BusType.BUS_TYPE_CAN);
     private static readonly ApplicationChannel None = new ApplicationChannel(0, BusType.BUS_TYPE_NONE);
 
     [Fact]
     public void SetupNamesMapBothWaysUntilRemoved()
     {
       SimSetupNetworkNames names = new SimSetupNetworkNames();
-      names.SetSimSetupNetworkName(CAN1, "powertrain");
-      names.SetSimSetupNetworkName(CAN2, "gateway");
-      Assert.Equal("powertrain", names.GetSimSetupNetworkName(CAN1));
-      Assert.Equal(CAN2, names.GetApplicationChannel("gateway"));
+      names.SetSimSetupNetworkName(Files.CAN(1), "powertrain");
+      names.SetSimSetupNetworkName(Files.CAN(2), "gateway");
+      Assert.Equal("powertrain", names.GetSimSetupNetworkName(Files.CAN(1)));
+      Assert.Equal(Files.CAN(2), names.GetApplicationChannel("gateway"));
 
       names.RemoveNetworkName("powertrain");
-      names.RemoveChannel(CAN2);
-      Assert.Equal("", names.GetSimSetupNetworkName(CAN1));
+      names.RemoveChannel(Files.CAN(2));
+      Assert.Equal("", names.GetSimSetupNetworkName(Files.CAN(1)));
       Assert.Equal(None, names.GetApplicationChannel("gateway"));
 
-      names.SetSimSetupNetworkName(CAN1, "powertrain");
+      names.SetSimSetupNetworkName(Files.CAN(1), "powertrain");
       names.Clear();
       Assert.Equal(None, names.GetApplicationChannel("powertrain"));
     }
@@ -228,13 +226,13 @@ namespace Vector.CANalyzer.DatabaseUtils.Tests
     public void RenamingAChannelOrMovingANameDropsTheOldPair()
     {
       SimSetupNetworkNames names = new SimSetupNetworkNames();
-      names.SetSimSetupNetworkName(CAN1, "old");
-      names.SetSimSetupNetworkName(CAN1, "powertrain");
+      names.SetSimSetupNetworkName(Files.CAN(1), "old");
+      names.SetSimSetupNetworkName(Files.CAN(1), "powertrain");
       Assert.Equal(None, names.GetApplicationChannel("old"));
 
-      names.SetSimSetupNetworkName(CAN2, "powertrain");
-      Assert.Equal("", names.GetSimSetupNetworkName(CAN1));
-      Assert.Equal(CAN2, names.GetApplicationChannel("powertrain"));
+      names.SetSimSetupNetworkName(Files.CAN(2), "powertrain");
+      Assert.Equal("", names.GetSimSetupNetworkName(Files.CAN(1)));
+      Assert.Equal(Files.CAN(2), names.GetApplicationChannel("powertrain"));
     }
   }
 }
