@@ -161,7 +161,28 @@ namespace Vector.CANalyzer.DatabaseUtils.Tests
 
         own.Dispose();
         Assert.Throws<ObjectDisposedException>(() => own.GetNetwork("powertrain"));
+
+        // A manager whose opening fails takes itself off its host again.
+        Assert.Throws<DatabaseException>(() => Files.Open(access, "missing"));
+        RecordingHost host = new RecordingHost { Files = access.GetDatabaseFiles() };
+        Assert.Throws<DatabaseException>(() => new DBLibManager(host));
+        Assert.Empty(host.Managers);
       }
+    }
+
+    /// <summary>
+    /// A host that hands on a given file list and records which managers are registered with it.
+    /// </summary>
+    private sealed class RecordingHost : Vector.CANalyzer.Database.IDatabase
+    {
+      public IList<IDatabaseFile> Files;
+      public readonly List<IDBLibManager> Managers = new List<IDBLibManager>();
+      public event DatabaseChangedEventHandler DatabaseChanged { add { } remove { } }
+      public event DatabaseChangedEventHandler DatabaseChangedPrior { add { } remove { } }
+      public event DatabaseClosingEventHandler DatabaseClosing { add { } remove { } }
+      public IList<IDatabaseFile> GetDatabaseFiles() { return Files; }
+      public void AddDBLibManager(IDBLibManager manager) { Managers.Add(manager); }
+      public void RemoveDBLibManager(IDBLibManager manager) { Managers.Remove(manager); }
     }
 
     //=========================================================================

@@ -46,11 +46,23 @@ namespace Vector.CANalyzer.DatabaseUtils
             mAppChannelMappings = new Dictionary<IDBNetwork, AppChannelMapping>();
 
             mDBInterface = dbInterface;
-            // Registration is undone in Dispose; the interface holds this instance until then.
+            // Registration is undone in Dispose, or below when construction fails; the interface holds
+            // this instance until then.
             mDBInterface.AddDBLibManager(this);
 
             // Construction opens all database files at once, so it can throw DatabaseException.
-            ReopenDatabases();
+            // No caller can dispose an instance whose construction failed, so the registration is
+            // undone and the manager deleted here.
+            try
+            {
+                ReopenDatabases();
+            }
+            catch
+            {
+                mDBInterface.RemoveDBLibManager(this);
+                mDBManager.Delete();
+                throw;
+            }
         }
 
         /// <summary>
