@@ -51,16 +51,14 @@ namespace Vector.CANalyzer.DatabaseUtils
             mDBInterface.AddDBLibManager(this);
 
             // Construction opens all database files at once, so it can throw DatabaseException.
-            // No caller can dispose an instance whose construction failed, so the registration is
-            // undone and the manager deleted here.
+            // No caller can dispose an instance whose construction failed, so it disposes itself.
             try
             {
                 ReopenDatabases();
             }
             catch
             {
-                mDBInterface.RemoveDBLibManager(this);
-                mDBManager.Delete();
+                Dispose();
                 throw;
             }
         }
