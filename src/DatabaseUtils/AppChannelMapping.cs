@@ -30,17 +30,17 @@ namespace Vector.CANalyzer.DatabaseUtils
         throw new System.ArgumentException("Invalid channel number given");
 
       // Channel n is stored at bit n-1. Zero is rejected before it can index bit -1.
-      return (channelNumber == kChannelWildcard || (channelNumber != kChannelInvalid && mChannels[(int)(channelNumber - 1)]));
+      return (channelNumber == kChannelWildcard || (channelNumber != kChannelInvalid && mChannels[channelNumber - 1]));
     }
 
     public bool IsSingleChannel()
     {
-      return (mSingleChannel != 0 && mSingleChannel != 0xFFFF);
+      return (mSingleChannel != kChannelInvalid && mSingleChannel != kChannelWildcard);
     }
 
     public bool MatchesNoChannel()
     {
-      return mSingleChannel == 0;
+      return mSingleChannel == kChannelInvalid;
     }
 
     public uint GetNrOfChannels()
@@ -103,10 +103,10 @@ namespace Vector.CANalyzer.DatabaseUtils
     internal AppChannelMapping(IList<ApplicationChannel> appChannels)
     {
       mBusType = appChannels.Count > 0 ? appChannels[0].BusType : BusType.BUS_TYPE_NONE;
-      mChannels = new BitArray((int)BusChannelsMax.MaxChannelNo, false);
+      mChannels = new BitArray(BusChannelsMax.MaxChannelNo, false);
       // 0 means no channels, a channel number means exactly one channel, and the wildcard means
       // several channels.
-      mSingleChannel = (uint)(appChannels.Count == 0 ? 0 : appChannels.Count == 1 ? appChannels[0].ChannelNumber : kChannelWildcard);
+      mSingleChannel = appChannels.Count == 0 ? kChannelInvalid : appChannels.Count == 1 ? appChannels[0].ChannelNumber : kChannelWildcard;
 
       foreach (ApplicationChannel appChannel in appChannels)
       {
@@ -131,7 +131,7 @@ namespace Vector.CANalyzer.DatabaseUtils
     {
       mBusType = BusType.BUS_TYPE_NONE;
       mSingleChannel = kChannelInvalid;
-      mChannels = new BitArray((int)BusChannelsMax.MaxChannelNo, false);
+      mChannels = new BitArray(BusChannelsMax.MaxChannelNo, false);
     }
   }
 }
