@@ -92,7 +92,7 @@ namespace Vector.CANalyzer.DatabaseUtils
     public static byte GetDestinationFromId(uint id)
     {
       // Global ids carry no destination, so 0xFF is returned.
-      return (byte)( IsIdGlobal( id ) ? 0xFF : ( ( id & (uint)J1939Mask.kMaskIdDA ) >> 8 ) );
+      return (byte)( IsIdGlobal( id ) ? AddrGlobal : ( ( id & (uint)J1939Mask.kMaskIdDA ) >> 8 ) );
     }
 
     public static byte GetPriorityFromId(uint id)
