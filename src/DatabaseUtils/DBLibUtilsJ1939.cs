@@ -159,15 +159,15 @@ namespace Vector.CANalyzer.DatabaseUtils
         return J1939Formats.NoJ1939;
       }
 
-      double dummy = 0.0;
+      double value = 0.0;
       // The old-format attributes are checked before ProtocolType, so a network that has both is
       // reported as OldJ1939.
-      if (attrs.GetNumberValue("J1939PGN", ref dummy) == AttributeResult.ATTR_SUCCESS && dummy != 0)
+      if (attrs.GetNumberValue("J1939PGN", ref value) == AttributeResult.ATTR_SUCCESS && value != 0)
       {
         return J1939Formats.OldJ1939;
       }
 
-      if (attrs.GetNumberValue("IsNMEA", ref dummy) == AttributeResult.ATTR_SUCCESS && dummy != 0)
+      if (attrs.GetNumberValue("IsNMEA", ref value) == AttributeResult.ATTR_SUCCESS && value != 0)
       {
         return J1939Formats.OldJ1939;
       }
