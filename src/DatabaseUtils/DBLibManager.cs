@@ -422,7 +422,7 @@ namespace Vector.CANalyzer.DatabaseUtils
         public ILINBus GetLINNetworkForChannel(UInt16 channelNumber)
         {
             // Returns the first LIN bus mapped to the channel, or null if there is none.
-            foreach (IDBNetwork network in GetAllNetworksForAppChannel(new ApplicationChannel((uint)channelNumber, BusType.BUS_TYPE_LIN)))
+            foreach (IDBNetwork network in GetAllNetworksForAppChannel(new ApplicationChannel(channelNumber, BusType.BUS_TYPE_LIN)))
             {
                 if (network is ILINBus)
                 {
