@@ -234,18 +234,18 @@ namespace Vector.CANalyzer.DatabaseUtils
             if (canfdFlag == 0)
             {
                 // rounds CAN frames down to 8 bytes.
-                if (dlc > 8)
+                if (dataLength > 8)
                 {
-                    dataLength = 8;
+                    dlc = 8;
                 }
             }
             else if (canfdFlag > 0)
             {
                 // Byte counts above 64 are clamped to index 64, which gives code 15.
-                dataLength = (dlc > 64) ? dataLengthToDLC[64] : dataLengthToDLC[dlc];
+                dlc = (dataLength > 64) ? dataLengthToDLC[64] : dataLengthToDLC[dataLength];
             }
 
-            return dataLength;
+            return dlc;
         }
 
         /// <summary>
