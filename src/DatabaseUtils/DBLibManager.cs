@@ -650,9 +650,9 @@ namespace Vector.CANalyzer.DatabaseUtils
             Vector.COMdbLib.IDatabase dbLib = null;
             List<Vector.COMdbLib.IDatabase> dbLibs = new List<Vector.COMdbLib.IDatabase>();
 
-            foreach (IDatabaseFile db in mDBInterface.GetDatabaseFiles())
+            foreach (IDatabaseFile dbFile in mDBInterface.GetDatabaseFiles())
             {
-                OpenDatabaseResult openDBResult = mDBManager.OpenDatabase(db.OpeningInfo, ref dbLib);
+                OpenDatabaseResult openDBResult = mDBManager.OpenDatabase(dbFile.OpeningInfo, ref dbLib);
                 if (dbLib != null)
                 {
                     // The database is recorded before the result is checked, so a file that came
@@ -669,12 +669,12 @@ namespace Vector.CANalyzer.DatabaseUtils
                     string msg = "Couldn't open database: " + (dbLib != null ? dbLib.OpenInfoString : "Unknown error");
 
                     // close all opened databases
-                    foreach (Vector.COMdbLib.IDatabase tmp in dbLibs)
+                    foreach (Vector.COMdbLib.IDatabase db in dbLibs)
                     {
                         // Rollback closes only the databases opened by this call and keeps
                         // databasesOpen in step with them, drops the names and mappings this call
                         // cached, then reports the failure as a DatabaseException.
-                        mDBManager.CloseDatabase(tmp);
+                        mDBManager.CloseDatabase(db);
                         databasesOpen--;
                     }
                     mNetworkNames.Clear();
@@ -688,8 +688,8 @@ namespace Vector.CANalyzer.DatabaseUtils
                 // Dictionary.Add throws ArgumentException on a repeated key, so every database
                 // file must have a distinct Name, and each network may appear only once as a
                 // mapping key.
-                mNetworkNames.Add(db.Name, nw);
-                mAppChannelMappings.Add(nw, new AppChannelMapping(db.GetApplicationChannels()));
+                mNetworkNames.Add(dbFile.Name, nw);
+                mAppChannelMappings.Add(nw, new AppChannelMapping(dbFile.GetApplicationChannels()));
             }
 
         }
